@@ -20,7 +20,7 @@ namespace ZalnoNo.Data.Support.UDA
 
 internal class Module
 {
-    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int NativeEntry(void *p0, uint p1, void *p2);
 

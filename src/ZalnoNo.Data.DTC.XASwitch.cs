@@ -1,0 +1,16 @@
+namespace ZalnoNo.Data.DTC
+{
+    // The resource manager's XA calls; the library's caller assigns one to XAProvider.xasw.
+    public interface XASwitch
+    {
+        int xa_open(string xa_info, int rmid, int flags);
+        int xa_close(string xa_info, int rmid, int flags);
+        int xa_start(OPLXID xid, int rmid, int flags);
+        int xa_end(OPLXID xid, int rmid, int flags);
+        int xa_rollback(OPLXID xid, int rmid, int flags);
+        int xa_prepare(OPLXID xid, int rmid, int flags);
+        int xa_commit(OPLXID xid, int rmid, int flags);
+        int xa_recover(out OPLXID[] xids, int count, int rmid, int flags);
+        int xa_forget(OPLXID xid, int rmid, int flags);
+    }
+}
