@@ -1,41 +1,33 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 using ZalnoNo.Data.DTC;
 using ZalnoNo.Data.Support.UDA;
 
-// Plays the coordinator through Module's entry points, and the caller's switch, logging each call.
-public unsafe class ModuleTests : XASwitch
+// The caller's switch: logs each call with its XID as text, returns a new code or the recovered XIDs.
+public class Recorder : DispatchProxy
 {
-    string last;
-    OPLXID[] recovered;
+    public string Last;
+    public OPLXID[] Recovered;
     int code;
 
-    public ModuleTests() => XAProvider.xasw = this;
-
-    int Log(string call, object arg, int r, int f)
+    protected override object Invoke(MethodInfo method, object[] args)
     {
-        if (arg is OPLXID x)
-            arg = $"{x.FormatId}/{x.GtridLength}/{x.BqualLength}/{Encoding.ASCII.GetString(x.Data)}";
-        last = $"{call} {arg} {r} {f}";
-        return ++code;
+        Last = string.Join(" ", args.Prepend(method.Name).Select(arg => arg is OPLXID x
+            ? $"{x.FormatId}/{x.GtridLength}/{x.BqualLength}/{Encoding.ASCII.GetString(x.Data)}" : arg));
+        if (method.Name != "xa_recover")
+            return ++code;
+        args[0] = Recovered;
+        return Recovered?.Length ?? -3;
     }
+}
 
-    public int xa_open(string i, int r, int f) => Log("open", i, r, f);
-    public int xa_close(string i, int r, int f) => Log("close", i, r, f);
-    public int xa_start(OPLXID x, int r, int f) => Log("start", x, r, f);
-    public int xa_end(OPLXID x, int r, int f) => Log("end", x, r, f);
-    public int xa_rollback(OPLXID x, int r, int f) => Log("rollback", x, r, f);
-    public int xa_prepare(OPLXID x, int r, int f) => Log("prepare", x, r, f);
-    public int xa_commit(OPLXID x, int r, int f) => Log("commit", x, r, f);
-    public int xa_forget(OPLXID x, int r, int f) => Log("forget", x, r, f);
-
-    public int xa_recover(out OPLXID[] xids, int count, int r, int f)
-    {
-        Log("recover", count, r, f);
-        xids = recovered;
-        return recovered?.Length ?? -3;
-    }
+// Plays the coordinator through Module's entry points.
+public unsafe class ModuleTests
+{
+    readonly Recorder rec = (Recorder)(XAProvider.xasw = DispatchProxy.Create<XASwitch, Recorder>());
 
     [Fact]
     public void OpenAndClose()
@@ -43,9 +35,9 @@ public unsafe class ModuleTests : XASwitch
         fixed (byte* info = "DSN=sales\0"u8)
         {
             Assert.Equal(1, Module.XaOpen((sbyte*)info, 3, 4));
-            Assert.Equal("open DSN=sales 3 4", last);
+            Assert.Equal("xa_open DSN=sales 3 4", rec.Last);
             Assert.Equal(2, Module.XaClose((sbyte*)info, 5, 6));
-            Assert.Equal("close DSN=sales 5 6", last);
+            Assert.Equal("xa_close DSN=sales 5 6", rec.Last);
         }
     }
 
@@ -54,20 +46,20 @@ public unsafe class ModuleTests : XASwitch
     {
         var xid = new xid_t { formatID = 7, gtrid_length = 5, bqual_length = 2 };
         Encoding.ASCII.GetBytes("gtridbq", new Span<byte>(xid.data, 128));
-        var names = new[] { "start", "end", "prepare", "commit", "rollback", "forget" };
+        var names = "xa_start xa_end xa_prepare xa_commit xa_rollback xa_forget".Split();
         delegate*<xid_t*, int, int, int>[] calls =
             { &Module.XaStart, &Module.XaEnd, &Module.XaPrepare, &Module.XaCommit, &Module.XaRollback, &Module.XaForget };
         for (int i = 0; i < calls.Length; i++)
         {
             Assert.Equal(i + 1, calls[i](&xid, 3, 4));
-            Assert.Equal(names[i] + " 7/5/2/gtridbq 3 4", last);
+            Assert.Equal(names[i] + " 7/5/2/gtridbq 3 4", rec.Last);
         }
     }
 
     [Fact]
     public void RecoverWritesConsecutiveRecords()
     {
-        recovered = new[] { new OPLXID(1, 2, 1, "abc"u8.ToArray()), new OPLXID(9, 1, 0, "d"u8.ToArray()) };
+        rec.Recovered = new[] { new OPLXID(1, 2, 1, "abc"u8.ToArray()), new OPLXID(9, 1, 0, "d"u8.ToArray()) };
         var xids = new xid_t[3];
         fixed (xid_t* p = xids)
         {
@@ -83,9 +75,9 @@ public unsafe class ModuleTests : XASwitch
     {
         var xid = new xid_t { formatID = 4 };
         Assert.Equal(-3, Module.XaRecover(&xid, 1, 0, 0));
-        Assert.Equal("recover 1 0 0", last);
+        Assert.Equal("xa_recover  1 0 0", rec.Last);
         Assert.Equal(4, xid.formatID);
         Module.XaForget(&xid, 0, 0);
-        Assert.Equal("forget 4/0/0/ 0 0", last);
+        Assert.Equal("xa_forget 4/0/0/ 0 0", rec.Last);
     }
 }
