@@ -88,28 +88,28 @@ internal class Module
     {
         // The data length is gtrid_length plus bqual_length; for example 64 + 32 gives 96 bytes
         // copied from offset 12, with the global id first and the branch qualifier after it.
-        int num = *(int*)((long)xid + 4L) + *(int*)((long)xid + 8L);
+        int num = xid->gtrid_length + xid->bqual_length;
         byte[] array = new byte[num];
         array.Initialize();
         // A zero total length leaves an empty array and skips the native copy.
         if (num != 0)
         {
-            IntPtr source = new IntPtr((void*)((long)xid + 12L));
+            IntPtr source = new IntPtr(xid->data);
             Marshal.Copy(source, array, 0, num);
         }
-        return new OPLXID(*(int*)xid, *(int*)((long)xid + 4L), *(int*)((long)xid + 8L), array);
+        return new OPLXID(xid->formatID, xid->gtrid_length, xid->bqual_length, array);
     }
 
     public static unsafe void CopyToXid(OPLXID oplXID, xid_t* xid)
     {
-        *(int*)xid = oplXID.FormatId;
-        *(int*)((long)xid + 4L) = oplXID.GtridLength;
+        xid->formatID = oplXID.FormatId;
+        xid->gtrid_length = oplXID.GtridLength;
         int bqualLength = oplXID.BqualLength;
-        *(int*)((long)xid + 8L) = bqualLength;
+        xid->bqual_length = bqualLength;
         // The copy length comes from the lengths just written, so Data must hold at least that
         // many bytes and the sum must fit the 128-byte data area.
-        int num = *(int*)((long)xid + 4L) + bqualLength;
-        IntPtr destination = new IntPtr((void*)((long)xid + 12L));
+        int num = xid->gtrid_length + bqualLength;
+        IntPtr destination = new IntPtr(xid->data);
         Marshal.Copy(oplXID.Data, 0, destination, num);
     }
 }
