@@ -70,7 +70,7 @@ internal class Module
             // Each native xid_t record is 140 bytes: formatID, gtrid_length and bqual_length (4
             // bytes each) followed by a 128-byte data area, so the pointer advances 140 bytes per
             // entry and fills exactly `result` records.
-            for (xid_t* xid = xids; i < result; xid = (xid_t*)((long)xid + 140L))
+            for (xid_t* xid = xids; i < result; xid++)
             {
                 CopyToXid(xIDs[i], xid);
                 i++;
